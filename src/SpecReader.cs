@@ -38,6 +38,7 @@ namespace CalroLor
             // The cost is rounded to the nearest whole number. Since Math.Round rounds to even,
             // 2.5 becomes 2.
             spec.stoneCost = (int)Math.Round(MiniJson.F(root, "stoneCost"));
+            spec.woodCost = (int)Math.Round(MiniJson.F(root, "woodCost"));
             spec.ownBase = MiniJson.B(root, "ownBase");
             spec.baseHeight = MiniJson.F(root, "baseHeight");
             spec.figureHeight = MiniJson.F(root, "figureHeight");

@@ -54,7 +54,7 @@ namespace CalroLor
             patches.Patch(make,postfix:new HarmonyMethod(typeof(Workshop),nameof(BuiltStatue)));
             patches.PatchAll(typeof(Workshop).Assembly);CollectionRegistration.Register();Logger.LogInfo("Statue Workshop 0.3.11 ready: F6 cycles sizes; Odin is tallest at matching sizes. Fresh-server configuration.");
         }
-        void OnDestroy(){if(patches!=null)patches.UnpatchSelf();}
+        void OnDestroy(){if(patches!=null)patches.UnpatchAll(patches.Id);}
         void OnGUI()
         {
             if(string.IsNullOrEmpty(HudText))return;
@@ -98,7 +98,7 @@ namespace CalroLor
             // StandardScale is the scale after rescaling, so size multipliers work from the
             // Standard size. All modules of one family share a SelectionKey and therefore one
             // chosen size.
-            Prefabs[Canonical(__result.name)]=new StatueInfo{Name=Canonical(__result.name),StandardScale=__result.transform.localScale,StandardHeight=target,SelectionKey=module?"family:"+spec.family:Canonical(__result.name),IsModule=module,StoneCost=module?spec.stoneCost:-1};
+            Prefabs[Canonical(__result.name)]=new StatueInfo{Name=Canonical(__result.name),StandardScale=__result.transform.localScale,StandardHeight=target,SelectionKey=module?"family:"+spec.family:Canonical(__result.name),IsModule=module,StoneCost=module?spec.stoneCost:-1,WoodCost=module?spec.woodCost:-1};
             if(changedIcon)RefreshIcon(__result,key);
             }catch(Exception e){Instance.Logger.LogError("Statue asset setup failed for "+key+": "+e);}
         }
@@ -111,8 +111,8 @@ namespace CalroLor
             try{if(lod!=null)lod.ForceLOD(0);Sprite sprite=render.Invoke(null,new object[]{piece,key}) as Sprite;Piece pieceComponent=piece.GetComponent<Piece>();if(sprite!=null&&pieceComponent!=null)pieceComponent.m_icon=sprite;}
             catch(Exception e){Instance.Logger.LogWarning("Statue icon refresh failed: "+e.Message);}finally{if(lod!=null)lod.ForceLOD(-1);}
         }
-        internal sealed class StatueInfo{internal string Name;internal Vector3 StandardScale;internal float StandardHeight;internal string SelectionKey;internal bool IsModule;internal int StoneCost;}
-        internal sealed class Placement{internal string Name;internal Vector3 Scale;internal float Multiplier;internal int PaidStone=-1;}
+        internal sealed class StatueInfo{internal string Name;internal Vector3 StandardScale;internal float StandardHeight;internal string SelectionKey;internal bool IsModule;internal int StoneCost;internal int WoodCost;}
+        internal sealed class Placement{internal string Name;internal Vector3 Scale;internal float Multiplier;internal int PaidStone=-1;internal int PaidWood=-1;}
         [HarmonyPatch(typeof(Player),"UpdatePlacement")]static class PreviewPatch
         {
             static void Prefix(Player __instance,bool takeInput)
@@ -145,7 +145,7 @@ namespace CalroLor
                 __state=Scope;Scope=null;
                 if(__instance!=Player.m_localPlayer||piece==null||!IsStatue(piece.gameObject))return;
                 string name=Canonical(piece.gameObject.name);StatueInfo info;
-                if(Prefabs.TryGetValue(name,out info))Scope=new Placement{Name=name,Scale=info.StandardScale*Multipliers[Selected(info.SelectionKey)],Multiplier=Multipliers[Selected(info.SelectionKey)],PaidStone=info.IsModule?(__instance.NoCostCheat()?0:info.StoneCost):-1};
+                if(Prefabs.TryGetValue(name,out info))Scope=new Placement{Name=name,Scale=info.StandardScale*Multipliers[Selected(info.SelectionKey)],Multiplier=Multipliers[Selected(info.SelectionKey)],PaidStone=info.IsModule?(__instance.NoCostCheat()?0:info.StoneCost):-1,PaidWood=info.IsModule?(__instance.NoCostCheat()?0:info.WoodCost):-1};
             }
             /// <summary>
             /// Puts back the Placement saved in Prefix even when PlacePiece throws, so a failed
@@ -173,6 +173,7 @@ namespace CalroLor
                 // PaidStone stays -1 for non-modular statues, so only modules store a stone cost;
                 // 0 is stored when the no-cost cheat is on.
                 if(Scope.PaidStone>=0)__instance.GetZDO().Set("draravo_statue_stone_paid",Scope.PaidStone);
+                if(Scope.PaidWood>=0)__instance.GetZDO().Set("draravo_statue_wood_paid",Scope.PaidWood);
             }
         }
     }
@@ -180,6 +181,7 @@ namespace CalroLor
     public sealed class AssetSpec
     {
         public string family;public string pieceKind;public float assemblyHeight;public int stoneCost;public SnapAnchor[] snaps;
+        public int woodCost;
         public bool ownBase;public float baseHeight;
         public float figureHeight;
         public string albedo, normal, metallicGloss, lod1, lod2, lod1Normal, lod2Normal, lod1Albedo, lod2Albedo, collision;
