@@ -90,7 +90,7 @@ namespace Host
             return 0;
         }
 
-        private static string F(float value) { return value.ToString("0.##", CultureInfo.InvariantCulture); }
+        private static string F(float value) { return value.ToString("0.###", CultureInfo.InvariantCulture); }
 
         private static bool Numbers(string[] word, int count, out float[] numbers)
         {

@@ -104,16 +104,15 @@ namespace UnityEngine
             }
         }
 
-        // Under a forced level of an LOD group above it, only that level's renderers show.
+        // Under a forced level of an LOD group that holds it, only that level's renderers show.
         public bool isVisible
         {
             get
             {
                 if (!enabled || !gameObject.activeInHierarchy) return false;
-                for (Transform t = transform; t != null; t = t.parent)
+                foreach (LODGroup group in FindObjectsByType<LODGroup>(FindObjectsSortMode.None))
                 {
-                    LODGroup group = t.GetComponent<LODGroup>();
-                    if (group == null || group.forcedLevel < 0 || !group.Holds(this)) continue;
+                    if (group.forcedLevel < 0 || !group.Holds(this)) continue;
                     if (Array.IndexOf(group.lods[Math.Min(group.forcedLevel, group.lods.Length - 1)].renderers, this) < 0) return false;
                 }
                 return true;
