@@ -160,7 +160,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; private set; }
-        public GameObject gameObject { get { return this; } }
         public bool activeSelf { get; internal set; }
 
         public bool activeInHierarchy
@@ -303,7 +302,6 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
 
         public Transform parent { get; private set; }
-        public int childCount { get { return children.Count; } }
 
         public Vector3 position
         {
