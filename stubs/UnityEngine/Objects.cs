@@ -98,7 +98,7 @@ namespace UnityEngine
                 Magic.Call(component, "OnDestroy");
                 return;
             }
-            go.transform.SetParent(null, false);
+            go.transform.Detach();
             foreach (Transform part in go.GetComponentsInChildren<Transform>(true))
             {
                 GameObject.s_live.Remove(part.gameObject);
@@ -335,7 +335,7 @@ namespace UnityEngine
         {
             Vector3 world = position;
             Quaternion turn = rotation;
-            if (parent != null) parent.children.Remove(this);
+            Detach();
             parent = value;
             if (parent != null) parent.children.Add(this);
             if (worldPositionStays)
@@ -344,6 +344,12 @@ namespace UnityEngine
                 rotation = turn;
             }
             gameObject.Wake();
+        }
+
+        internal void Detach()
+        {
+            if (parent != null) parent.children.Remove(this);
+            parent = null;
         }
 
         public Transform Find(string childName)

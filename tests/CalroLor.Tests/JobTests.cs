@@ -72,8 +72,14 @@ namespace CalroLor.Tests
             {
                 game.Box("bad.obj", -0.5f, 0f, -0.5f, 0.5f, 2f, 0.5f);
                 game.Write("bad.obj.statue.json", "{\"albedo\": \"../stone.png\"}");
-                game.Figures(Game.StatueRows + "; bad:bad.obj:Bad:1");
-                string output = game.Run("build DraravoStatue_odin", "build DraravoStatue_plain");
+                // A sidecar found twice is taken from the base add-on's folder, else refused as ambiguous.
+                game.Box("twin.obj", -0.5f, 0f, -0.5f, 0.5f, 2f, 0.5f);
+                game.Write("twin.obj.statue.json", "{\"albedo\": \"missing.png\"}");
+                File.WriteAllText(Path.Combine(game.Plugins, "DraravoStatues", "twin.obj.statue.json"), "{}");
+                Directory.CreateDirectory(Path.Combine(game.Root, "BepInEx", "config", "DraravoStatues", "models"));
+                File.WriteAllText(Path.Combine(game.Root, "BepInEx", "config", "DraravoStatues", "models", "bad.obj.statue.json"), "{}");
+                game.Figures(Game.StatueRows + "; bad:bad.obj:Bad:1; twin:twin.obj:Twin:1");
+                string output = game.Run("build DraravoStatue_odin", "build DraravoStatue_plain", "build DraravoStatue_twin");
                 string odin = Game.Answer(output, "build DraravoStatue_odin");
                 Assert.Contains("scale (1.00, 1.00, 1.00)", odin);
                 Assert.Contains("Part statue_figure shown material \"Workshop carved stone\" texture stone.png 4x2", odin);
@@ -81,7 +87,10 @@ namespace CalroLor.Tests
                 Assert.Contains("LODGroup on statue_figure: 3 levels 0.1/1 0.04/1 0.006/1", odin);
                 Assert.Contains("Collider MeshCollider on workshop_collision", odin);
                 Assert.Contains("scale (0.82, 0.82, 0.82)", Game.Answer(output, "build DraravoStatue_plain"));
-                Assert.Contains("Statue asset setup failed for bad: System.IO.InvalidDataException: Asset texture escapes model folder", output);
+                Assert.Contains("Statue asset setup failed for bad: System.IO.InvalidDataException: Ambiguous statue finish metadata for bad.obj", output);
+                Assert.Contains("Part statue_figure shown material \"Workshop carved stone\" texture none", Game.Answer(output, "build DraravoStatue_twin"));
+                File.Delete(Path.Combine(game.Root, "BepInEx", "config", "DraravoStatues", "models", "bad.obj.statue.json"));
+                Assert.Contains("Statue asset setup failed for bad: System.IO.InvalidDataException: Asset texture escapes model folder", game.Run());
             }
         }
     }
