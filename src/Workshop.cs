@@ -92,8 +92,8 @@ namespace CalroLor
             bool odin=(module?spec.family:key).IndexOf("odin",StringComparison.OrdinalIgnoreCase)>=0;
             // Worked example with the defaults: Odin target 10 m, others 10*0.82 = 8.2 m. With a
             // native height of 10 and tweak 1, a non-Odin scale is multiplied by 0.82. Modules
-            // also multiply by figureHeight/assemblyHeight, so the figure and not the whole
-            // assembly meets the target.
+            // also multiply by figureHeight/assemblyHeight, so the whole assembly and not the
+            // single module meets the target.
             float target=OdinHeight.Value*(odin?1f:OtherRatio.Value);float module1m=(module?spec.figureHeight/spec.assemblyHeight:1f);__result.transform.localScale*=target/native*module1m;ModularPieces.Configure(__result,spec);ZNetView net=__result.GetComponent<ZNetView>();if(net!=null)net.m_syncInitialScale=true;
             // StandardScale is the scale after rescaling, so size multipliers work from the
             // Standard size. All modules of one family share a SelectionKey and therefore one
