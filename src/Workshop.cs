@@ -5,7 +5,6 @@ using HarmonyLib;
 using UnityEngine;
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 
 namespace CalroLor
 {
