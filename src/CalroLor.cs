@@ -166,8 +166,6 @@ namespace CalroLor
                 {
                     figure.localPosition = new Vector3(0.0f, figure.localPosition.y, 0.0f);
                 }
-                // These bounds are computed here but not used afterwards.
-                Bounds original = LocalBounds(piece.transform, figure);
                 // The figure is scaled so that its own base fills the height of the removed
                 // standard base. For example, figureHeight 2 and baseHeight 0.5 scale the figure
                 // by 2.5 / 2 = 1.25.
