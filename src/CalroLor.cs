@@ -241,7 +241,7 @@ namespace CalroLor
             {
                 UnityEngine.Object.DestroyImmediate(box);
             }
-            Workshop.Instance.LoggerForImport("Installed fitted static collision: " + (mesh.triangles.Length / 3) + " triangles.");
+            Workshop.Instance.LogInfo("Installed fitted static collision: " + (mesh.triangles.Length / 3) + " triangles.");
         }
 
         /// <summary>
@@ -524,7 +524,7 @@ namespace CalroLor
             // recalculated after the UVs are set.
             mesh.RecalculateTangents();
             __result = mesh;
-            Workshop.Instance.LoggerForImport("Imported " + __1 + " with authored UVs: " + positions.Count + " vertices, " + (data.Indices.Count / 3) + " triangles.");
+            Workshop.Instance.LogInfo("Imported " + __1 + " with authored UVs: " + positions.Count + " vertices, " + (data.Indices.Count / 3) + " triangles.");
             return false;
         }
     }

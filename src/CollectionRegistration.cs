@@ -94,7 +94,7 @@ namespace CalroLor
                 // Adding the key here also makes a later duplicate in the same manifest get
                 // skipped.
                 taken.Add(figure.key);
-                Workshop.Instance.LoggerForImport("Added collection hammer entry: " + figure.label);
+                Workshop.Instance.LogInfo("Added collection hammer entry: " + figure.label);
             }
             // Removal runs after appending, so a key listed in replaceKeys is dropped even if the
             // manifest just added it.

@@ -30,7 +30,7 @@ namespace CalroLor
                             try
                             {
                                 string report = Run(args.Args);
-                                Workshop.Instance.LoggerForImport(report);
+                                Workshop.Instance.LogInfo(report);
                                 // The console takes one line per AddString call.
                                 foreach (string line in report.Split('\n')) args.Context.AddString(line);
                             }
@@ -39,7 +39,7 @@ namespace CalroLor
                 }
                 catch (Exception e)
                 {
-                    Workshop.Instance.LoggerForImport("vst_lod not registered: " + e.Message);
+                    Workshop.Instance.LogInfo("vst_lod not registered: " + e.Message);
                 }
             }
         }

@@ -77,7 +77,7 @@ namespace CalroLor
             }
             catch (Exception ex)
             {
-                Workshop.Instance.LoggerForImport("SupportWear.Off unavailable (" + ex.Message + "); falling back to a vanilla read.");
+                Workshop.Instance.LogInfo("SupportWear.Off unavailable (" + ex.Message + "); falling back to a vanilla read.");
             }
             GameObject reference = ZNetScene.instance == null ? null : (ZNetScene.instance.GetPrefab("woodwall") ?? ZNetScene.instance.GetPrefab("wood_floor"));
             WearNTear wear = reference == null ? null : reference.GetComponent<WearNTear>();

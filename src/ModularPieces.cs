@@ -80,7 +80,7 @@ namespace CalroLor
             }
             catch (Exception ex)
             {
-                Workshop.Instance.LoggerForImport("SupportWear.Off unavailable (" + ex.Message + "); falling back to a vanilla read.");
+                Workshop.Instance.LogInfo("SupportWear.Off unavailable (" + ex.Message + "); falling back to a vanilla read.");
             }
             // With no scene, or neither prefab carrying WearNTear, the result is false.
             GameObject vanilla = ZNetScene.instance == null

@@ -31,7 +31,7 @@ namespace CalroLor
         /// another thread.
         /// </summary>
         [ThreadStatic]internal static Placement Scope;
-        internal void LoggerForImport(string message){Logger.LogInfo(message);}
+        internal void LogInfo(string message){Logger.LogInfo(message);}
         void Awake()
         {
             Instance=this;
