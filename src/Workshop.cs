@@ -93,7 +93,7 @@ namespace CalroLor
             // native height of 10 and tweak 1, a non-Odin scale is multiplied by 0.82. Modules
             // also multiply by figureHeight/assemblyHeight, so the whole assembly and not the
             // single module meets the target.
-            float target=OdinHeight.Value*(odin?1f:OtherRatio.Value);float module1m=(module?spec.figureHeight/spec.assemblyHeight:1f);__result.transform.localScale*=target/native*module1m;ModularPieces.Configure(__result,spec);ZNetView net=__result.GetComponent<ZNetView>();if(net!=null)net.m_syncInitialScale=true;
+            float target=OdinHeight.Value*(odin?1f:OtherRatio.Value);float moduleScale=(module?spec.figureHeight/spec.assemblyHeight:1f);__result.transform.localScale*=target/native*moduleScale;ModularPieces.Configure(__result,spec);ZNetView net=__result.GetComponent<ZNetView>();if(net!=null)net.m_syncInitialScale=true;
             // StandardScale is the scale after rescaling, so size multipliers work from the
             // Standard size. All modules of one family share a SelectionKey and therefore one
             // chosen size.
