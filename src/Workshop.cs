@@ -25,7 +25,7 @@ namespace CalroLor
         internal static string HudText;internal static readonly string[] Labels={"Small","Standard","Large","Monument"};
         internal static readonly float[] Multipliers={0.4f,1.0f,1.5f,2.0f};
         Harmony patches;
-        internal static readonly System.Reflection.FieldInfo GhostField=AccessTools.Field(typeof(Player),"m_placementGhost");
+        internal static readonly FieldInfo GhostField=AccessTools.Field(typeof(Player),"m_placementGhost");
         /// <summary>
         /// ThreadStatic keeps a placement on one thread from being seen by ZNetView.Awake on
         /// another thread.
